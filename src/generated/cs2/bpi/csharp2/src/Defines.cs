@@ -1,0 +1,5 @@
+internal struct Defines
+{
+	public const string ModuleName = "BPI";
+
+}

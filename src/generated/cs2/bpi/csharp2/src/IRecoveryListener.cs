@@ -1,0 +1,12 @@
+using Ixvera.IFace.Dus;
+using Ixvera.IFace.Ipc2;
+
+namespace Ixvera.IFace.Bpi
+{
+	public interface IRecoveryListener
+   {
+
+		void RecoveryAvailable(IRecoverySession session);
+
+   }
+}

@@ -1,0 +1,101 @@
+using Ixvera.IFace.Dus;
+using Ixvera.IFace.Ipc2;
+using Ixvera.IFace.Ipc2.MultithreaderProxy;
+using Ixvera.Proglibs.Dus;
+using Ixvera.Proglibs.Ipc2;
+using System;
+
+namespace Ixvera.IFace.Bpi
+{
+	class RecoverySessionProxy : IRecoverySession, IProxy
+   {
+		private bool mDisposed;
+		private ConnectionHandler mConnectionHandler;
+		private readonly IInterfaceBrokers mBrokers;
+		private byte mModuleId;
+
+		public int StubId { get; }
+		private int mReferenceCount = 1;
+
+		internal RecoverySessionProxy(int stubId, ConnectionHandler connectionHandler, IInterfaceBrokers brokers)
+		{
+			StubId = stubId;
+			mConnectionHandler = connectionHandler;
+			mBrokers = brokers;
+			mModuleId = mConnectionHandler.GetModuleId("bpi");
+		}
+
+		~RecoverySessionProxy()
+		{
+			try
+			{
+				if (!mDisposed)
+				{
+					ReleaseReferences();
+				}
+			}
+			catch (System.Exception)
+			{
+				//Never allow exceptions to propagate into the finalizer thread.
+			}
+		}
+
+		/// <summary>
+		/// Tells the remote that we're done with this proxy. This allows the remote to perform cleanup
+		/// of objects that no-one is using anymore.
+		/// </summary>
+		public void ReleaseReferences()
+		{
+			mDisposed = true;
+			if(mConnectionHandler.IsConnected)
+			{
+				ByteStream toSend = mConnectionHandler.Allocate(13);
+				IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
+				ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
+				IntMarshaller.Encode(toSend.Writer, (int)Ixvera.IFace.Bpi.FunctionID.RECOVERYSESSION__REMOVE_REF, mConnectionHandler);
+				IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
+				ByteStream response = mConnectionHandler.Send(toSend, true);
+				mConnectionHandler.Free(response);
+			}
+			mConnectionHandler.RemoveProxy(StubId);
+		}
+
+		// Increase the reference count.
+		public void IncreaseReferenceCount()
+		{
+			lock (this)
+			{
+				mReferenceCount += 1;
+			}
+		}
+		
+		public bool TryIncrementBitmapPersistency(int bitmapId, string ripUnitId)
+		{
+			
+			int messageSize = 9;
+			messageSize += IntMarshaller.SizeOf(bitmapId);
+			messageSize += StringMarshaller.SizeOf(ripUnitId);
+			
+			
+			ByteStream messageToSend = mConnectionHandler.Allocate(messageSize);
+
+			IntMarshaller.Encode(messageToSend.Writer, StubId, mConnectionHandler);
+			ByteMarshaller.Encode(messageToSend.Writer, mModuleId, mConnectionHandler);
+			IntMarshaller.Encode(messageToSend.Writer, (int)Ixvera.IFace.Bpi.FunctionID.RECOVERYSESSION_TRYINCREMENTBITMAPPERSISTENCY, mConnectionHandler);
+			IntMarshaller.Encode(messageToSend.Writer, bitmapId, mConnectionHandler);
+			StringMarshaller.Encode(messageToSend.Writer, ripUnitId, mConnectionHandler);
+
+			ByteStream response = mConnectionHandler.Send(messageToSend, true);
+			
+			Ixvera.Proglibs.Dus.Dus.Assert(response != null, "The connection was lost unexpectedly during method call but 'RecoverySession.TryIncrementBitmapPersistency' has a return value or out params!", "DUS", "C:\\agent01\\_work\\5\\b\\Release_Win32\\interfaces\\InterMediates\\bpi.ifcodegen\\generated\\cs2\\bpi\\csharp2\\src\\RecoverySessionProxy.cs", 97);
+
+			bool result = BoolMarshaller.Decode(response.Reader, mConnectionHandler);
+			
+			mConnectionHandler.Free(response);
+			GC.KeepAlive(this);
+			return result;
+		}
+
+
+   }
+}
