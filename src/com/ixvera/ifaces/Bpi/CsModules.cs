@@ -6,6 +6,8 @@ using System.Collections.Generic;
 
 namespace Ixvera.IFace.Bpi
 {
+    using Dus = Ixvera.Proglibs.Dus.Dus;
+
     public class InterfaceBroker
     {
         public virtual IProxy MakeBpServerProxy(int id, ConnectionHandler ch, IInterfaceBrokers brokers)
@@ -552,127 +554,6 @@ namespace Ixvera.IFace.Bpi
             mConnectionHandler.Free(buffer);
             GC.KeepAlive(listener);
             GC.KeepAlive(this);
-        }
-    }
-    class BpServerSessionStub : IStub
-    {
-        internal IBpServerSession Instance { get; private set; }
-        private int mReferenceCount = 1;
-        private readonly byte mModuleId;
-        public int Id { get; private set; }
-        private readonly ConnectionHandler mConnection;
-        private readonly IInterfaceBrokers mBrokers;
-        public object Key { get; private set; }
-
-        internal BpServerSessionStub(object key, int id, ConnectionHandler ch, IInterfaceBrokers brokers, IBpServerSession instance)
-        {
-            mModuleId = ch.GetModuleId("bpi");
-            Key = key;
-            Id = id;
-            mConnection = ch;
-            mBrokers = brokers;
-            Instance = instance;
-        }
-
-        public bool LogCall(int methodId)
-        {
-          return true;
-        }
-
-        public ByteStream Receive(ByteStream data, ConnectionHandler ch)
-        {
-            ByteStream toReturn = null;
-            byte moduleId = ByteMarshaller.Decode(data.Reader, ch);
-            int functionId = IntMarshaller.Decode(data.Reader, ch);
-            FunctionID fid = (FunctionID)functionId;
-            switch (fid)
-            {
-                case FunctionID.BPSERVERSESSION_UNREGISTERCLIENT:
-                    {
-                        Instance.UnregisterClient();
-                        toReturn = ch.Allocate(0);
-                        ch.Free(data);
-                    }
-                    break;
-                case FunctionID.BPSERVERSESSION_INCREMENTBITMAPPERSISTENCY:
-                    {
-                        int bitmapId = IntMarshaller.Decode(data.Reader, ch);
-                        string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
-                        ch.Free(data);
-
-                        Instance.IncrementBitmapPersistency(bitmapId, ripUnitId);
-                        toReturn = ch.Allocate(0);
-                    }
-                    break;
-                case FunctionID.BPSERVERSESSION_INCREMENTBITMAPSPERSISTENCY:
-                    {
-                        List<BitmapIdData> bitmaps = BitmapListMarshaller.Decode(data.Reader, ch, mBrokers);
-                        ch.Free(data);
-
-                        Instance.IncrementBitmapsPersistency(bitmaps);
-                        toReturn = ch.Allocate(0);
-                    }
-                    break;
-                case FunctionID.BPSERVERSESSION_DECREMENTBITMAPPERSISTENCY:
-                    {
-                        int bitmapId = IntMarshaller.Decode(data.Reader, ch);
-                        string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
-                        ch.Free(data);
-
-                        Instance.DecrementBitmapPersistency(bitmapId, ripUnitId);
-                        toReturn = ch.Allocate(0);
-                    }
-                    break;
-                case FunctionID.BPSERVERSESSION_DECREMENTBITMAPSPERSISTENCY:
-                    {
-                        List<BitmapIdData> bitmaps = BitmapListMarshaller.Decode(data.Reader, ch, mBrokers);
-                        ch.Free(data);
-
-                        Instance.DecrementBitmapsPersistency(bitmaps);
-                        toReturn = ch.Allocate(0);
-                    }
-                    break;
-                case FunctionID.BPSERVERSESSION_TESTBITMAPPRESENCE:
-                    {
-                        int bitmapId = IntMarshaller.Decode(data.Reader, ch);
-                        string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
-                        ch.Free(data);
-
-                        bool ret = Instance.TestBitmapPresence(bitmapId, ripUnitId);
-                        toReturn = ch.Allocate(1);
-                        BoolMarshaller.Encode(toReturn.Writer, ret, ch);
-                    }
-                    break;
-                case FunctionID.BPSERVERSESSION_GETRECOVERYSESSION:
-                    {
-                        IRecoveryListener listener = RecoveryListenerMarshaller.Decode(data.Reader, ch, mBrokers);
-                        ch.Free(data);
-
-                        Instance.GetRecoverySession(listener);
-                        toReturn = ch.Allocate(0);
-                    }
-                    break;
-                default:
-                    Dus.Fatal("Unsupported method: " + functionId);
-                    break;
-            }
-            return toReturn;
-        }
-
-        public void IncreaseReferenceCount()
-        {
-            mReferenceCount++;
-        }
-
-        public int DecreaseReferenceCount(int amount)
-        {
-            mReferenceCount -= amount;
-            Dus.Assert(mReferenceCount >= 0, "Negative reference count");
-            return mReferenceCount;
-        }
-        private void DecreaseReferenceCountLocked(int amount)
-        {
-          mConnection.DecreaseStubReferenceCount(this, amount, typeof(IBpServerSession));
         }
     }
 }
