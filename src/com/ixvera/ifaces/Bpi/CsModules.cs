@@ -100,7 +100,7 @@ namespace Ixvera.IFace.Bpi
             sInstance.SetProtocolChksum("BBDF04FA09C573CE2BEE328DC773566A");
             List<string> moduleNames = new List<string>();
             moduleNames.Add("bpi");
-            sInstance.RegisterServerImpl("BPI", allowRemote, typeof(IBpServer), instance, (key, id, ch) => brokers.Bpi.MakeBpServerStub(key, id, ch, brokers, instance), moduleNames);
+            sInstance.RegisterServerImpl(Defines.ModuleName, allowRemote, typeof(IBpServer), instance, (key, id, ch) => brokers.Bpi.MakeBpServerStub(key, id, ch, brokers, instance), moduleNames);
         }
 
         public static void UnregisterServer()
@@ -129,16 +129,16 @@ namespace Ixvera.IFace.Bpi
         {
             List<string> moduleNames = new List<string>();
             moduleNames.Add("bpi");
-            ConnectionHandler handler = sInstance.ConnectImpl("BPI", host, moduleNames);
+            ConnectionHandler handler = sInstance.ConnectImpl(Defines.ModuleName, host, moduleNames);
             ByteStream toSend = handler.Allocate(9);
             IntMarshaller.Encode(toSend.Writer, 0, handler);
             ByteMarshaller.Encode(toSend.Writer, 0, handler);
-            IntMarshaller.Encode(toSend.Writer, 0, handler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVER__CONNECT, handler);
             ByteStream buffer = handler.Send(toSend, true);
             IBpServer toReturn = BpServerMarshaller.Decode(buffer.Reader, handler, brokers);
             string serverVersion = StringMarshaller.Decode(buffer.Reader, handler);
             handler.Free(buffer);
-            Dus.Assert(serverVersion == CLIENT_VERSION, "Server version differs from client version (" + serverVersion + " != 1.0.0)");
+            Dus.Assert(serverVersion == CLIENT_VERSION, "Server version differs from client version (" + serverVersion + " != " + CLIENT_VERSION + ")");
             return toReturn;
         }
 
@@ -227,7 +227,7 @@ namespace Ixvera.IFace.Bpi
                 ByteStream toSend = mConnectionHandler.Allocate(13);
                 IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
                 ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-                IntMarshaller.Encode(toSend.Writer, 1, mConnectionHandler);
+                IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVER__REMOVE_REF, mConnectionHandler);
                 IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
                 ByteStream buffer = mConnectionHandler.Send(toSend, true);
                 mConnectionHandler.Free(buffer);
@@ -255,7 +255,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 2, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVER_REGISTERCLIENT, mConnectionHandler);
             StringMarshaller.Encode(toSend.Writer, name, mConnectionHandler);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
             Dus.Assert(buffer != null, "The connection was lost unexpectedly during method call but 'BpServer.RegisterClient' has a return value or out params!");
@@ -433,7 +433,7 @@ namespace Ixvera.IFace.Bpi
                 ByteStream toSend = mConnectionHandler.Allocate(13);
                 IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
                 ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-                IntMarshaller.Encode(toSend.Writer, 3, mConnectionHandler);
+                IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION__REMOVE_REF, mConnectionHandler);
                 IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
                 ByteStream buffer = mConnectionHandler.Send(toSend, true);
                 mConnectionHandler.Free(buffer);
@@ -455,7 +455,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 4, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION_UNREGISTERCLIENT, mConnectionHandler);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
             mConnectionHandler.Free(buffer);
             GC.KeepAlive(this);
@@ -469,7 +469,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 5, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION_INCREMENTBITMAPPERSISTENCY, mConnectionHandler);
             IntMarshaller.Encode(toSend.Writer, bitmapId, mConnectionHandler);
             StringMarshaller.Encode(toSend.Writer, ripUnitId, mConnectionHandler);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
@@ -484,7 +484,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 6, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION_INCREMENTBITMAPSPERSISTENCY, mConnectionHandler);
             BitmapListMarshaller.Encode(toSend.Writer, bitmaps, mConnectionHandler, mBrokers);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
             mConnectionHandler.Free(buffer);
@@ -499,7 +499,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 7, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION_DECREMENTBITMAPPERSISTENCY, mConnectionHandler);
             IntMarshaller.Encode(toSend.Writer, bitmapId, mConnectionHandler);
             StringMarshaller.Encode(toSend.Writer, ripUnitId, mConnectionHandler);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
@@ -514,7 +514,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 8, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION_DECREMENTBITMAPSPERSISTENCY, mConnectionHandler);
             BitmapListMarshaller.Encode(toSend.Writer, bitmaps, mConnectionHandler, mBrokers);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
             mConnectionHandler.Free(buffer);
@@ -529,7 +529,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 9, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION_TESTBITMAPPRESENCE, mConnectionHandler);
             IntMarshaller.Encode(toSend.Writer, bitmapId, mConnectionHandler);
             StringMarshaller.Encode(toSend.Writer, ripUnitId, mConnectionHandler);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
@@ -548,7 +548,7 @@ namespace Ixvera.IFace.Bpi
             ByteStream toSend = mConnectionHandler.Allocate(payloadSize);
             IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
             ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-            IntMarshaller.Encode(toSend.Writer, 10, mConnectionHandler);
+            IntMarshaller.Encode(toSend.Writer, (int)FunctionID.BPSERVERSESSION_GETRECOVERYSESSION, mConnectionHandler);
             RecoveryListenerMarshaller.Encode(toSend.Writer, listener, mConnectionHandler, mBrokers);
             ByteStream buffer = mConnectionHandler.Send(toSend, true);
             mConnectionHandler.Free(buffer);
