@@ -81,8 +81,7 @@ namespace Ixvera.IFace.Bpi
 			{
 				ch.Free(data);
 				Instance.UnregisterClient();
-				int resultMessageSize = 0;
-				result = ch.Allocate(resultMessageSize);
+				result = ch.Allocate(0);
 				break;
 			}				
 			case FunctionID.BPSERVERSESSION_INCREMENTBITMAPPERSISTENCY:
@@ -91,8 +90,7 @@ namespace Ixvera.IFace.Bpi
 				string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
 				ch.Free(data);
 				Instance.IncrementBitmapPersistency(bitmapId, ripUnitId);
-				int resultMessageSize = 0;
-				result = ch.Allocate(resultMessageSize);
+				result = ch.Allocate(0);
 				break;
 			}				
 			case FunctionID.BPSERVERSESSION_INCREMENTBITMAPSPERSISTENCY:
@@ -100,8 +98,7 @@ namespace Ixvera.IFace.Bpi
 				List<BitmapIdData> bitmaps = BitmapListMarshaller.Decode(data.Reader, ch, mBrokers);
 				ch.Free(data);
 				Instance.IncrementBitmapsPersistency(bitmaps);
-				int resultMessageSize = 0;
-				result = ch.Allocate(resultMessageSize);
+				result = ch.Allocate(0);
 				break;
 			}				
 			case FunctionID.BPSERVERSESSION_DECREMENTBITMAPPERSISTENCY:
@@ -110,8 +107,7 @@ namespace Ixvera.IFace.Bpi
 				string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
 				ch.Free(data);
 				Instance.DecrementBitmapPersistency(bitmapId, ripUnitId);
-				int resultMessageSize = 0;
-				result = ch.Allocate(resultMessageSize);
+				result = ch.Allocate(0);
 				break;
 			}				
 			case FunctionID.BPSERVERSESSION_DECREMENTBITMAPSPERSISTENCY:
@@ -119,8 +115,7 @@ namespace Ixvera.IFace.Bpi
 				List<BitmapIdData> bitmaps = BitmapListMarshaller.Decode(data.Reader, ch, mBrokers);
 				ch.Free(data);
 				Instance.DecrementBitmapsPersistency(bitmaps);
-				int resultMessageSize = 0;
-				result = ch.Allocate(resultMessageSize);
+				result = ch.Allocate(0);
 				break;
 			}				
 			case FunctionID.BPSERVERSESSION_TESTBITMAPPRESENCE:
@@ -129,14 +124,14 @@ namespace Ixvera.IFace.Bpi
 				string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
 				ch.Free(data);
 				
-				bool resultresult = Instance.TestBitmapPresence(bitmapId, ripUnitId);
+				bool returnValue = Instance.TestBitmapPresence(bitmapId, ripUnitId);
 				
 
 				int resultMessageSize = 0;
 				
-				resultMessageSize += BoolMarshaller.SizeOf(resultresult);
+				resultMessageSize += BoolMarshaller.SizeOf(returnValue);
 				result = ch.Allocate(resultMessageSize);
-				BoolMarshaller.Encode(result.Writer, resultresult, ch);
+				BoolMarshaller.Encode(result.Writer, returnValue, ch);
 				
 				
 				break;
@@ -146,8 +141,7 @@ namespace Ixvera.IFace.Bpi
 				IRecoveryListener listener = RecoveryListenerMarshaller.Decode(data.Reader, ch, mBrokers);
 				ch.Free(data);
 				Instance.GetRecoverySession(listener);
-				int resultMessageSize = 0;
-				result = ch.Allocate(resultMessageSize);
+				result = ch.Allocate(0);
 				break;
 			}				
 			default:

@@ -81,8 +81,7 @@ namespace Ixvera.IFace.Bpi
 				IRecoverySession session = RecoverySessionMarshaller.Decode(data.Reader, ch, mBrokers);
 				ch.Free(data);
 				Instance.RecoveryAvailable(session);
-				int resultMessageSize = 0;
-				result = ch.Allocate(resultMessageSize);
+				result = ch.Allocate(0);
 				break;
 			}				
 			default:

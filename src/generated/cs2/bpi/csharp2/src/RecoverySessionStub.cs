@@ -82,14 +82,14 @@ namespace Ixvera.IFace.Bpi
 				string ripUnitId = StringMarshaller.Decode(data.Reader, ch);
 				ch.Free(data);
 				
-				bool resultresult = Instance.TryIncrementBitmapPersistency(bitmapId, ripUnitId);
+				bool returnValue = Instance.TryIncrementBitmapPersistency(bitmapId, ripUnitId);
 				
 
 				int resultMessageSize = 0;
 				
-				resultMessageSize += BoolMarshaller.SizeOf(resultresult);
+				resultMessageSize += BoolMarshaller.SizeOf(returnValue);
 				result = ch.Allocate(resultMessageSize);
-				BoolMarshaller.Encode(result.Writer, resultresult, ch);
+				BoolMarshaller.Encode(result.Writer, returnValue, ch);
 				
 				
 				break;
